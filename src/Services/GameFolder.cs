@@ -93,7 +93,7 @@ public sealed class GameFolder
     }
 
     /// <summary>The setup script's start info, with the disc when one is given.</summary>
-    public ProcessStartInfo SetupStart(string? disc)
+    public ProcessStartInfo SetupStart(string? disc = null)
         => disc != null ? PythonStart(SetupScript, "--data", Data, "--disc", disc) : PythonStart(SetupScript, "--data", Data);
 
     public static StreamWriter OpenRunLog(string path)
@@ -175,7 +175,7 @@ public sealed class GameFolder
         return processes.Length > 0;
     });
 
-    public static GameFolder? Find()
+    public static GameFolder Find()
     {
         // a root handed over through the environment wins
         var requested = Environment.GetEnvironmentVariable("GARVALIA_LAUNCHER_ROOT");

@@ -120,7 +120,7 @@ public static class Updater
     /// real one. <paramref name="progress"/> gets (bytes so far, total bytes).
     /// </summary>
     public static async Task DownloadAsync(Release release, string path,
-        Action<long, long> progress, CancellationToken cancel)
+        Action<long, long> progress, CancellationToken cancel = default)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var part = path + ".part";

@@ -326,7 +326,7 @@ public sealed class GameSettings
 }
 
 /// <summary>One release of the game: its version, tag, notes, page, download, the download's size and its checksum.</summary>
-public sealed record Release(Version Version, string Tag, string Notes, string PageUrl, string ZipUrl, long ZipSize, string Sha256);
+public sealed record Release(Version Version, string Tag, string Notes, string PageUrl, string ZipUrl, long ZipSize, string? Sha256);
 
 /// <summary>A failure while updating; Kind says what kind of failure it was.</summary>
 public sealed class UpdateException(string kind, string message) : Exception(message)
