@@ -7,8 +7,9 @@ namespace ZalreTor.Services;
 // be tested without one.
 public static class SetupOutput
 {
-    private static readonly Regex Ninja = new(@"^\[(\d+)/(\d+)\]");
-    private static readonly Regex Sectors = new(@"^(\d+)/(\d+) sectors$");
+    internal static readonly Regex Ninja = new(@"^\[(\d+)/(\d+)\]");
+    internal static readonly Regex Sectors = new(@"^(\d+)/(\d+) sectors$");
+    public const string Recompiling = "Turning the game's code into C++";
 
     // The sentence to show for one output line, or null if it says nothing a
     // person needs. Anything it does not recognise is left out — it ends up on
@@ -28,7 +29,8 @@ public static class SetupOutput
         // according to which build tool it found, and the percentage is no use to
         // anyone waiting. Keep the sentence; drop the rest.
         if (line.StartsWith("Checking which files changed:")) return line + " files";
-        if (line == "Turning the game's code into C++" || line.StartsWith("Microsoft's C++ build tools are missing")) return line;
+        if (line.StartsWith(Recompiling)) return Recompiling;
+        if (line.StartsWith("Microsoft's C++ build tools are missing")) return line;
         if (line == "the disc is already prepared") return "Your disc was already read";
         var s = Sectors.Match(line);
         // Integer percent, rounded down: "512/2048 sectors" gives 25%, and 2047 of 2048 still

@@ -50,6 +50,26 @@ public sealed class Scratch : IDisposable
         return path;
     }
 
+    /// <summary>Copies the builder's stand-in scripts where GameFolder looks for them: the data folder's source/tools.</summary>
+    public void AddTools()
+    {
+        var tools = Path.Combine(Data, "source", "tools");
+        Directory.CreateDirectory(tools);
+        foreach (var file in Directory.GetFiles(Path.Combine(Repo, "stubs", "tools"), "*.py"))
+            File.Copy(file, Path.Combine(tools, Path.GetFileName(file)), true);
+    }
+
+    /// <summary>Makes an ISO 9660 disc image holding the given boot file, with genisoimage.</summary>
+    public string MakeDisc(string name, byte[] boot)
+    {
+        var content = Path.Combine(Root, name + "-content");
+        Directory.CreateDirectory(content);
+        File.WriteAllBytes(Path.Combine(content, "SLUS_207.87"), boot);
+        var image = Path.Combine(Root, name + ".iso");
+        Process.Start("genisoimage", ["-quiet", "-o", image, content])!.WaitForExit();
+        return image;
+    }
+
     /// <summary>Runs the program itself, as a person would from the command line, and returns its output.</summary>
     public static string Run(params string[] args)
     {
