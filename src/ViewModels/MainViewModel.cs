@@ -25,8 +25,10 @@ public sealed partial class MainViewModel : ObservableObject
         // program, this one closes.
         Update = new UpdateViewModel(folder, GameFolder.IsGameRunning,
             () => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Shutdown());
-        _page = openUpdateTab || UpdateViewModel.OpenOnUpdate ? "update" : folder.NeedsSetup ? "setup" : "play";
         Update.Start();
+        // An update that this start carries on with, or whose end it reports, is shown first.
+        _page = openUpdateTab || UpdateViewModel.OpenOnUpdate || Update.Busy || Update.Failure.Length > 0 ? "update"
+            : folder.NeedsSetup ? "setup" : "play";
     }
 
     public GameFolder Folder { get; }

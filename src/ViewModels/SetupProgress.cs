@@ -41,7 +41,10 @@ public sealed partial class SetupProgress : ObservableObject
         var before = Describe();
         var text = line.Trim();
         Match match;
-        if ((match = SetupOutput.Sectors.Match(text)).Success) MoveTo(Disc, Ratio(match));
+        // The run log's own lines: a run's header starts the page afresh, and a run that ended well finishes it.
+        if (text == ExitLine(0)) Finish();
+        else if (text.StartsWith("===== ") && !text.StartsWith("===== exit code")) Reset();
+        else if ((match = SetupOutput.Sectors.Match(text)).Success) MoveTo(Disc, Ratio(match));
         else if (text == "the disc is already prepared") MoveTo(Disc, 1);
         else if (text.StartsWith(SetupOutput.Recompiling) || text.StartsWith("Checking which files changed:")) MoveTo(Recompile, 0);
         else if (text.StartsWith("-- ")) MoveTo(Prepare, 0);
@@ -66,8 +69,7 @@ public sealed partial class SetupProgress : ObservableObject
     /// exit code and its last lines, which explain a failure.</summary>
     public async Task<(int ExitCode, IReadOnlyList<string> LastLines)> RunAsync(ProcessStartInfo start, string logsPath)
     {
-        foreach (var step in Steps) (step.State, step.Note) = ("next", "");
-        (_step, _fraction, Value, Sentence, Finished) = (-1, 0, 0, "", false);
+        Reset();
         Directory.CreateDirectory(logsPath);
         using var log = GameFolder.OpenRunLog(Path.Combine(logsPath, "setup.log"));
         var last = new Queue<string>();
@@ -91,7 +93,7 @@ public sealed partial class SetupProgress : ObservableObject
             }
             await Task.WhenAll(Pump(process.StandardOutput), Pump(process.StandardError));
             await process.WaitForExitAsync();
-            log.WriteLine($"===== exit code {process.ExitCode} =====");
+            log.WriteLine(ExitLine(process.ExitCode));
             return (process.ExitCode, last.ToList());
         }
         finally
@@ -100,6 +102,15 @@ public sealed partial class SetupProgress : ObservableObject
             Tick();
             _clock.Stop();
         }
+    }
+
+    /// <summary>The line the run log ends each run with.</summary>
+    static string ExitLine(int code) => $"===== exit code {code} =====";
+
+    void Reset()
+    {
+        foreach (var step in Steps) (step.State, step.Note) = ("next", "");
+        (_step, _fraction, Value, Sentence, Finished) = (-1, 0, 0, "", false);
     }
 
     void Tick() => TimeLine = SetupTime.Line(_clock.Elapsed, _step == Build, _step == Build ? _fraction : 0, _clock.Elapsed - _buildStarted);

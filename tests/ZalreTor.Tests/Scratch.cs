@@ -70,6 +70,57 @@ public sealed class Scratch : IDisposable
         return image;
     }
 
+    /// <summary>An installed copy that can be updated: the builder's scripts and a file of the old version's own, the
+    /// copy's manifest of them, and a disc already read.</summary>
+    public void Install()
+    {
+        AddTools();
+        File.WriteAllText(Path.Combine(Data, "source", "tools", "old.txt"), "only in the old version");
+        Python(Path.Combine(Repo, "stubs", "release_server.py"), "manifest", Root).WaitForExit();
+        File.WriteAllBytes(Path.Combine(Data, "game", "SLUS_207.87"), [0x7f, (byte)'E', (byte)'L', (byte)'F']);
+    }
+
+    /// <summary>A newer release's folder: the stand-in scripts, one of them changed, and a file the old version lacks.
+    /// Its setup script fails when <paramref name="failingSetup"/>.</summary>
+    public string Release(bool failingSetup = false)
+    {
+        var tools = Path.Combine(Root, "release", "files", "source", "tools");
+        Directory.CreateDirectory(tools);
+        File.Copy(Path.Combine(Repo, "stubs", "tools", "prepare_disc.py"), Path.Combine(tools, "prepare_disc.py"));
+        File.WriteAllText(Path.Combine(tools, "garvalia_setup.py"), failingSetup
+            ? "import sys\nprint('this build needs a newer compiler', file=sys.stderr)\nsys.exit(1)\n"
+            : File.ReadAllText(Path.Combine(Repo, "stubs", "tools", "garvalia_setup.py")) + "# the new version\n");
+        File.WriteAllText(Path.Combine(tools, "NEWS.txt"), "what's new");
+        return Path.Combine(Root, "release");
+    }
+
+    /// <summary>Serves a release from <paramref name="folder"/> with the stand-in release server, and points the
+    /// updater at it. Disposing the result stops the server.</summary>
+    public static IDisposable Serve(string folder, string tag, params string[] options)
+    {
+        var server = Python(Path.Combine(Repo, "stubs", "release_server.py"), ["serve", "--folder", folder, "--tag", tag, "--notes", "New things.", .. options]);
+        Environment.SetEnvironmentVariable("GARVALIA_UPDATE_URL", server.StandardOutput.ReadLine());
+        return new Stopper(server);
+    }
+
+    sealed class Stopper(Process server) : IDisposable
+    {
+        public void Dispose()
+        {
+            server.Kill();
+            server.Dispose();
+            Environment.SetEnvironmentVariable("GARVALIA_UPDATE_URL", null);
+        }
+    }
+
+    static Process Python(string script, params string[] args)
+    {
+        var start = new ProcessStartInfo("python3") { RedirectStandardOutput = true, UseShellExecute = false };
+        start.ArgumentList.Add(script);
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        return Process.Start(start)!;
+    }
+
     /// <summary>Runs the program itself, as a person would from the command line, and returns its output.</summary>
     public static string Run(params string[] args)
     {
