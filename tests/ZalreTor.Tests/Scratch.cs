@@ -50,6 +50,20 @@ public sealed class Scratch : IDisposable
         return path;
     }
 
+    /// <summary>Puts a stand-in for the named program first on PATH, which writes what it was asked to open to the
+    /// returned file. Disposing the scratch folder takes PATH back.</summary>
+    public string OnPath(string program)
+    {
+        var bin = Path.Combine(Root, "bin");
+        var asked = Path.Combine(Root, "asked");
+        Script(Path.Combine(bin, program), $"echo \"$1\" >> '{asked}'");
+        _path ??= Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + _path);
+        return asked;
+    }
+
+    string? _path;
+
     /// <summary>Copies the builder's stand-in scripts where GameFolder looks for them: the data folder's source/tools.</summary>
     public void AddTools()
     {
@@ -144,6 +158,7 @@ public sealed class Scratch : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("GARVALIA_LAUNCHER_ROOT", null);
+        if (_path != null) Environment.SetEnvironmentVariable("PATH", _path);
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 }

@@ -65,17 +65,25 @@ public class UpdateTests
     }
 
     [AvaloniaFact]
-    public async Task AStartCarriesOnWithTheJournalsRebuildOrSaysHowTheUpdateEnded()
+    public async Task AnUpdateOfThisProgramRestartsItAndTheNextStartCarriesOnOrSaysHowTheUpdateEnded()
     {
         using var scratch = new Scratch();
         scratch.Install();
+        // A release that carries this program itself: the update restarts it, and the new copy carries on. A file
+        // unpacked here is no executable, so the restart goes through the desktop's opener.
         var release = scratch.Release();
+        File.WriteAllText(Path.Combine(release, Updater.ProgramName), "the new settings program");
+        var restarted = scratch.OnPath("xdg-open");
+        var closed = false;
         using (Scratch.Serve(release, "v1.1.0"))
         {
-            var latest = (await Updater.CheckAsync())!;
-            await Updater.DownloadAsync(latest, Updater.ZipPath(scratch.Folder), (_, _) => { });
-            Updater.Apply(scratch.Folder, Updater.ZipPath(scratch.Folder), latest, _ => { });
+            var update = new UpdateViewModel(scratch.Folder, () => false, () => closed = true);
+            await update.CheckCommand.ExecuteAsync(null);
+            await update.UpdateCommand.ExecuteAsync(null);
         }
+        Assert.True(closed);
+        Assert.Equal(Path.Combine(scratch.Root, Updater.ProgramName) + "\n", Scratch.WaitForFile(restarted));
+        Assert.Equal("rebuild", Updater.LoadJournal(scratch.Folder)!.State);
         var resumed = new UpdateViewModel(scratch.Folder, () => false, () => { });
         resumed.Start();
         for (var i = 0; i < 200 && resumed.Outcome == ""; i++) await Task.Delay(50);
@@ -93,9 +101,9 @@ public class UpdateTests
         Assert.False(File.Exists(Tools(scratch, "NEWS.txt")));
 
         Updater.SaveJournal(scratch.Folder, new UpdateJournal { To = "1.3.0", State = "undone", FailKind = "rebuild", FailReason = "It didn't build." });
-        var restarted = new UpdateViewModel(scratch.Folder, () => false, () => { });
-        restarted.Start();
-        Assert.Equal("It didn't build.", restarted.Failure);
+        var reported = new UpdateViewModel(scratch.Folder, () => false, () => { });
+        reported.Start();
+        Assert.Equal("It didn't build.", reported.Failure);
         Assert.Null(Updater.LoadJournal(scratch.Folder));
     }
 

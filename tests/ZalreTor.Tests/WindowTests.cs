@@ -45,23 +45,15 @@ public class WindowTests
     public void TheMenuOpensTheFoldersInTheFileManagerAndTheFilesInNotepad()
     {
         using var scratch = new Scratch();
-        var bin = Path.Combine(scratch.Root, "bin");
-        var asked = Path.Combine(scratch.Root, "asked");
-        Scratch.Script(Path.Combine(bin, "xdg-open"), $"echo \"$1\" >> '{asked}'");
-        Scratch.Script(Path.Combine(bin, "notepad.exe"), $"echo \"$1\" >> '{asked}'");
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
-        try
-        {
-            var model = new MainViewModel(scratch.Folder, openUpdateTab: false);
-            model.OpenLogsCommand.Execute(null);
-            Assert.Equal(scratch.Folder.LogsPath + "\n", Scratch.WaitForFile(asked));
-            Assert.True(Directory.Exists(scratch.Folder.LogsPath));
-            File.Delete(asked);
-            model.Settings.Volume = 10;
-            model.OpenSettingsFileCommand.Execute(null);
-            Assert.Equal(scratch.Folder.SettingsPath + "\n", Scratch.WaitForFile(asked));
-        }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        scratch.OnPath("xdg-open");
+        var asked = scratch.OnPath("notepad.exe");
+        var model = new MainViewModel(scratch.Folder, openUpdateTab: false);
+        model.OpenLogsCommand.Execute(null);
+        Assert.Equal(scratch.Folder.LogsPath + "\n", Scratch.WaitForFile(asked));
+        Assert.True(Directory.Exists(scratch.Folder.LogsPath));
+        File.Delete(asked);
+        model.Settings.Volume = 10;
+        model.OpenSettingsFileCommand.Execute(null);
+        Assert.Equal(scratch.Folder.SettingsPath + "\n", Scratch.WaitForFile(asked));
     }
 }
