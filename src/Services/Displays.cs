@@ -2,9 +2,9 @@ using System.Runtime.InteropServices;
 
 namespace ZalreTor.Services;
 
-/// <summary>One screen as Windows reports it: its number as settings.toml counts them (1 = the main one), its label and
-/// every mode it offers.</summary>
-public sealed record DisplayScreen(int Number, string Label, int Width, int Height, int Hz, IReadOnlyList<DisplayMode> Modes);
+/// <summary>One screen as Windows reports it: its number as settings.toml counts them (1 = the main one), its label with
+/// the mode it is in, and every mode it offers.</summary>
+public sealed record DisplayScreen(int Number, string Label, IReadOnlyList<DisplayMode> Modes);
 
 public sealed record DisplayMode(int Width, int Height, int Hz);
 
@@ -37,7 +37,7 @@ public static class Displays
             var number = screens.Count + 1;
             screens.Add(new DisplayScreen(number,
                 $"Screen {number}{(number == 1 ? " (main)" : "")}: {mode.PelsWidth} × {mode.PelsHeight}, {mode.DisplayFrequency} Hz",
-                mode.PelsWidth, mode.PelsHeight, mode.DisplayFrequency, modes.Distinct().ToList()));
+                modes.Distinct().ToList()));
         }
         return screens;
     }
