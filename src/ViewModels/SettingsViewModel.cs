@@ -36,7 +36,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     public IReadOnlyList<DisplayScreen> Screens { get; }
     [ObservableProperty] private string _status = "";
 
-    public int ModeIndex { get => Array.IndexOf(Modes, _settings.Mode); set => Set(Array.IndexOf(Modes, _settings.Mode), value, (s, v) => s.Mode = Modes[v]); }
+    public int ModeIndex { get => Array.IndexOf(Modes, _settings.Mode); set => Set(ModeIndex, value, (s, v) => s.Mode = Modes[v]); }
     public bool IsFullscreen => _settings.Mode == "fullscreen";
     public bool IsWindow => _settings.Mode == "window";
 
@@ -69,9 +69,9 @@ public sealed partial class SettingsViewModel : ObservableObject
         get => ResolutionChoices.FirstOrDefault(c => c.Width == _settings.FullscreenWidth && c.Height == _settings.FullscreenHeight);
         set
         {
-            if (value != null && Set((_settings.FullscreenWidth, _settings.FullscreenHeight), (value.Width, value.Height),
-                    (s, v) => (s.FullscreenWidth, s.FullscreenHeight) = v))
-                OnPropertyChanged(nameof(SummaryWindow));
+            if (value != null)
+                Set((_settings.FullscreenWidth, _settings.FullscreenHeight), (value.Width, value.Height),
+                    (s, v) => (s.FullscreenWidth, s.FullscreenHeight) = v);
         }
     }
 
