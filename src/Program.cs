@@ -176,9 +176,11 @@ internal static class Shot
                 Console.WriteLine("  " + entry.Kind + " " + entry.Path);
             Console.WriteLine($"in place (journal: {journal.State}); this program replaced: {replaced}");
             using var rebuild = System.Diagnostics.Process.Start(folder.SetupStart());
-            // All output is read before waiting for exit, so a full output pipe cannot stall the
-            // child while this side waits.
-            var output = await rebuild!.StandardOutput.ReadToEndAsync();
+            // All output, the error stream too, is read before waiting for exit, so a full pipe
+            // cannot stall the child while this side waits.
+            var errors = rebuild!.StandardError.ReadToEndAsync();
+            var output = await rebuild.StandardOutput.ReadToEndAsync();
+            await errors;
             await rebuild.WaitForExitAsync();
             Console.Write(output);
             if (rebuild.ExitCode == 0)

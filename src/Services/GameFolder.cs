@@ -70,8 +70,11 @@ public sealed class GameFolder
         try
         {
             using var process = Process.Start(start)!;
+            // Both streams are read at once, so a full error pipe cannot stall the script while this
+            // side waits for the end of its output.
+            var errorsRead = process.StandardError.ReadToEndAsync();
             var output = await process.StandardOutput.ReadToEndAsync();
-            var errors = await process.StandardError.ReadToEndAsync();
+            var errors = await errorsRead;
             await process.WaitForExitAsync();
             // Success needs both a zero exit code and the "ok" line naming the serial; either
             // alone counts as a failed check.

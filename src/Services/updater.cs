@@ -256,13 +256,14 @@ public sealed class GameSettings
     private static void SetLine(List<string> lines, string section, string key, string value)
     {
         var current = "";
+        bool found = false;
         int sectionEnd = -1;                                   // the line of the section's last key, for an appended key
         for (int i = 0; i < lines.Count; i++)
         {
             var trimmed = StripComment(lines[i]).Trim();
             // Section names are compared trimmed and lower-cased, as Parse reads them. A section
-            // that appears twice is searched in both places: the first matching key is replaced,
-            // and a new key goes after the last key of the last occurrence.
+            // that appears twice is searched in both places: every matching key is replaced, since
+            // Load takes the last one, and a new key goes after the last key of the last occurrence.
             if (trimmed.StartsWith('[') && trimmed.EndsWith(']')) { current = trimmed[1..^1].Trim().ToLowerInvariant(); continue; }
             if (current != section) continue;
             // Only lines with a key count, because a comment-only line strips to nothing. An
@@ -291,8 +292,9 @@ public sealed class GameSettings
             // Only the value changes; the key's spelling, the spacing around "=" and the comment
             // stay as they were.
             lines[i] = line[..after] + value + spacing;
-            return;
+            found = true;
         }
+        if (found) return;
         // No key of this section was seen, so the section is treated as missing. A header with no
         // keys under it gets a second header at the end of the file.
         if (sectionEnd < 0)                                    // a section the file does not have at all

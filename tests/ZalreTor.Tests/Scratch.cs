@@ -95,14 +95,15 @@ public sealed class Scratch : IDisposable
     }
 
     /// <summary>A newer release's folder: the stand-in scripts, one of them changed, and a file the old version lacks.
-    /// Its setup script fails when <paramref name="failingSetup"/>.</summary>
+    /// Its setup script fails, after more warnings than a pipe holds, when <paramref name="failingSetup"/>.</summary>
     public string Release(bool failingSetup = false)
     {
         var tools = Path.Combine(Root, "release", "files", "source", "tools");
         Directory.CreateDirectory(tools);
         File.Copy(Path.Combine(Repo, "stubs", "tools", "prepare_disc.py"), Path.Combine(tools, "prepare_disc.py"));
         File.WriteAllText(Path.Combine(tools, "garvalia_setup.py"), failingSetup
-            ? "import sys\nprint('this build needs a newer compiler', file=sys.stderr)\nsys.exit(1)\n"
+            ? "import sys\nprint('warning: a slow step\\n' * 10000, file=sys.stderr)\n" +
+              "print('this build needs a newer compiler', file=sys.stderr)\nsys.exit(1)\n"
             : File.ReadAllText(Path.Combine(Repo, "stubs", "tools", "garvalia_setup.py")) + "# the new version\n");
         File.WriteAllText(Path.Combine(tools, "NEWS.txt"), "what's new");
         return Path.Combine(Root, "release");
