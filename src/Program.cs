@@ -24,10 +24,10 @@ internal static class Program
 
         if (args.Length >= 2 && args[0] == "--selftest-shortcuts")
         {
-            var sound = args.Length < 3 || args[2] != "nodesktop";
+            var desktop = args.Length < 3 || args[2] != "nodesktop";
             // A null result means the shortcuts were made; any other result is the message to
             // print.
-            Console.WriteLine(Services.GameFolder.Find().CreateShortcuts(sound, args[1]) ?? "made");
+            Console.WriteLine(Services.GameFolder.Find().CreateShortcuts(desktop, args[1]) ?? "made");
             return;
         }
 

@@ -158,13 +158,13 @@ public sealed class GameFolder
         // Shortcuts go through the Windows Script Host COM object. Failures surface as exceptions
         // that the callers turn into messages.
         var type = Type.GetTypeFromProgID("WScript.Shell") ?? throw new InvalidOperationException("no WScript.Shell");
-        dynamic shortcut = Activator.CreateInstance(type)!;
-        var sc = shortcut.CreateShortcut(link);
-        sc.TargetPath = target;
-        sc.WorkingDirectory = startIn;
+        dynamic shell = Activator.CreateInstance(type)!;
+        var shortcut = shell.CreateShortcut(link);
+        shortcut.TargetPath = target;
+        shortcut.WorkingDirectory = startIn;
         // ",0" picks the first icon in the file, so every shortcut shows this program's icon.
-        sc.IconLocation = icon + ",0";
-        sc.Save();
+        shortcut.IconLocation = icon + ",0";
+        shortcut.Save();
     }
 
     /// <summary>

@@ -15,7 +15,7 @@ public static class SetupTime
             var mins = Math.Max(1, (int)Math.Round(left / 60));
             return $"About {mins} minute{(mins == 1 ? "" : "s")} left";
         }
-        var so = (int)elapsed.TotalMinutes;
-        return so >= 1 ? $"{so} min so far" : "Under a minute so far";
+        var minutes = (int)elapsed.TotalMinutes;
+        return minutes >= 1 ? $"{minutes} min so far" : "Under a minute so far";
     }
 }

@@ -210,9 +210,9 @@ public sealed class GameSettings
     private static IEnumerable<(string key, string value)> Parse(IEnumerable<string> lines)
     {
         var section = "";
-        foreach (var line0 in lines)
+        foreach (var rawLine in lines)
         {
-            var line = StripComment(line0).Trim();
+            var line = StripComment(rawLine).Trim();
             if (line.Length == 0) continue;
             if (line.StartsWith('[') && line.EndsWith(']'))
             {
