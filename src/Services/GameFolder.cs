@@ -132,7 +132,7 @@ public sealed class GameFolder
     public string? CreateShortcuts(bool desktop, string? folder = null)
     {
         // This fallback name is only used when the running exe's path is unavailable.
-        var self = Environment.ProcessPath ?? Path.Combine(Root, "GARVALIA Recompiled Settings.exe");
+        var self = Environment.ProcessPath ?? Path.Combine(Root, Updater.ProgramName);
         try
         {
             var game = GameExe;
